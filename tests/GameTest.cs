@@ -86,7 +86,7 @@ namespace FactoryUndo.Tests
 
         protected void Frame()
         {
-            Plugin.SendMessage("Update");
+            Plugin?.SendMessage("Update");
         }
 
         protected void Undo() => Press(KeyCode.LeftControl, KeyCode.Z);
