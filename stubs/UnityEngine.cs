@@ -36,11 +36,8 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
-        public readonly string name;
-
         public GameObject(string name)
         {
-            this.name = name;
         }
 
         public T AddComponent<T>() where T : Component, new()

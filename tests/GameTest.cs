@@ -94,7 +94,7 @@ namespace FactoryUndo.Tests
         protected void Redo() => Press(KeyCode.LeftControl, KeyCode.LeftShift, KeyCode.Z);
 
         // A frame with the keys held, then one with them released.
-        protected void Press(params KeyCode[] keys)
+        private void Press(params KeyCode[] keys)
         {
             Input.held.UnionWith(keys);
             Frame();
