@@ -86,9 +86,7 @@ namespace FactoryUndo
 
         public bool Restore(PlanetFactory factory, int objId)
         {
-            // A copy, so pasting leaves this snapshot as it was.
-            var parameters = _parameters;
-            return parameters.PasteToFactoryObject(objId, factory);
+            return _parameters.PasteToFactoryObject(objId, factory);
         }
     }
 }

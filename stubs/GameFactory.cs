@@ -62,8 +62,9 @@ public class PlanetFactory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int AddPrebuildDataWithComponents(PrebuildData prebuild)
     {
-        prebuild.id = _prebuildCursor + 1;
-        return Add(ref prebuildPool, ref _prebuildCursor, prebuild);
+        var id = Add(ref prebuildPool, ref _prebuildCursor, prebuild);
+        prebuildPool[id].id = id;
+        return id;
     }
 
     /// <summary>
@@ -74,7 +75,6 @@ public class PlanetFactory
     {
         var prebuild = prebuildId > 0 ? prebuildPool[prebuildId] : default;
         var prefab = LDB.models.modelArray[entity.modelIndex]?.prefabDesc ?? new PrefabDesc();
-        entity.id = _entityCursor + 1;
         entity.recipeId = prebuild.recipeId;
         entity.filterId = prebuild.filterId;
         entity.content = prebuild.content;
@@ -99,10 +99,15 @@ public class PlanetFactory
         var system = factorySystem;
         if (prefab.isInserter)
         {
-            var pose = new InserterPose { pos2 = prebuild.pos2, rot2 = prebuild.rot2 };
-            Add(ref system.inserterPosePool, ref system.inserterPoseCursor, pose);
             var inserter = new InserterComponent { pickOffset = prebuild.pickOffset, insertOffset = prebuild.insertOffset };
             entity.inserterId = Add(ref system.inserterPool, ref system.inserterCursor, inserter);
+            // A pose shares its inserter's index.
+            if (system.inserterPosePool.Length < system.inserterPool.Length)
+            {
+                Array.Resize(ref system.inserterPosePool, system.inserterPool.Length);
+            }
+
+            system.inserterPosePool[entity.inserterId] = new InserterPose { pos2 = prebuild.pos2, rot2 = prebuild.rot2 };
         }
 
         if (prefab.minerType != EMinerType.None)
@@ -119,6 +124,7 @@ public class PlanetFactory
         }
 
         var id = Add(ref entityPool, ref _entityCursor, entity);
+        entityPool[id].id = id;
         if (entitySignPool.Length < entityPool.Length)
         {
             Array.Resize(ref entitySignPool, entityPool.Length);
@@ -349,7 +355,6 @@ public class FactorySystem
     public InserterPose[] inserterPosePool = new InserterPose[8];
     public MinerComponent[] minerPool = new MinerComponent[8];
     internal int inserterCursor;
-    internal int inserterPoseCursor;
     internal int minerCursor;
 }
 
