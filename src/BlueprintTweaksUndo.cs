@@ -37,12 +37,12 @@ namespace FactoryUndo
             }
 
             // Only the patches from its undo namespace are removed; the rest of BlueprintTweaks keeps working.
+            // The patched-method list is copied before the loop because Unpatch changes the set of
+            // patched methods while it runs.
             foreach (var method in Harmony.GetAllPatchedMethods().ToList())
             {
-                // The patched-method list was copied before this loop because Unpatch changes the
-                // set of patched methods while it runs.
-                var info2 = Harmony.GetPatchInfo(method);
-                foreach (var patch in info2.Prefixes.Concat(info2.Postfixes).Concat(info2.Transpilers).Concat(info2.Finalizers))
+                var patchInfo = Harmony.GetPatchInfo(method);
+                foreach (var patch in patchInfo.Prefixes.Concat(patchInfo.Postfixes).Concat(patchInfo.Transpilers).Concat(patchInfo.Finalizers))
                 {
                     if (patch.owner == Guid && patch.PatchMethod.DeclaringType?.Namespace == UndoNamespace)
                     {
@@ -57,8 +57,8 @@ namespace FactoryUndo
             harmony.Patch(redo, prefix: skip);
 
             // Their key bindings are dropped from the list the options window shows.
-            var hide = new HarmonyMethod(typeof(BlueprintTweaksUndo), nameof(HideKeys)) { priority = Priority.Last };
             // Priority.Last makes this prefix run after any other prefix on _OnCreate.
+            var hide = new HarmonyMethod(typeof(BlueprintTweaksUndo), nameof(HideKeys)) { priority = Priority.Last };
             harmony.Patch(AccessTools.Method(typeof(UIOptionWindow), "_OnCreate"), prefix: hide);
         }
 
