@@ -24,8 +24,8 @@ namespace FactoryUndo
         private const string UndoBlockedText = "GeosFactoryUndoUndoBlocked";
         private const string RedoBlockedText = "GeosFactoryUndoRedoBlocked";
 
-        private CommonAPI.Systems.PressKeyBind _undoKey;
-        private CommonAPI.Systems.PressKeyBind _redoKey;
+        private PressKeyBind _undoKey;
+        private PressKeyBind _redoKey;
         private Harmony _harmony;
 
         private void Awake()
